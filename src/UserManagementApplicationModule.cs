@@ -2,8 +2,6 @@ using Melteria.Shared;
 using Microsoft.Extensions.Localization;
 using Melteria.Masterdata.Localization;
 using Melteria.UserManagement.Localization;
-using Melteria.UserManagement.Helper;
-using Melteria.UserManagement.Helper.Dto;
 using Microsoft.Extensions.DependencyInjection;
 using NPOI.HSSF.Util;
 using NPOI.OpenXmlFormats.Dml;

@@ -1,4 +1,3 @@
-using Melteria.ApplicationException;
 using Melteria.UserManagement.UserStorage;
 using Melteria.UserManagement.ReferringPhysician;
 using Melteria.Masterdata;
@@ -10,22 +9,18 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Melteria;
-using Melteria.UserManagement.Gender;
 using Volo.Abp;
 using Volo.Abp.Application.Services;
 using System.Security.Cryptography.X509Certificates;
 using System.IO;
 using Volo.Abp.Uow;
 using System.Net.Http;
-using Melteria.UserManagement.TitleApp;
 using NPOI.SS.Formula.Functions;
 using System.Diagnostics.Contracts;
 using static System.Net.WebRequestMethods;
 using Volo.Abp.Identity;
-using Melteria.UserManagement.ReferringPhysician.Queries;
 using Volo.Abp.EventBus.Distributed;
 using Melteria.UserManagement.EventBus.ETOs;
-using Melteria.UserManagement.SystemConfigurations;
 using Volo.Abp.Users;
 using Melteria.UserManagement;
 

@@ -6,7 +6,6 @@ using Volo.Abp.Guids;
 using Volo.Abp.ObjectMapping;
 using Melteria.UserManagement.UserStorage;
 using System;
-using gardenor.lims.adminpanel.Doctor;
 using Volo.Abp.Threading;
 
 

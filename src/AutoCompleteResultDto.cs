@@ -1,0 +1,7 @@
+namespace Melteria;
+
+public class AutoCompleteResultDto
+{
+    public Guid Id { get; set; }
+    public string DisplayValue { get; set; }
+}

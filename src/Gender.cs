@@ -1,0 +1,7 @@
+namespace Melteria.UserManagement;
+
+public enum Gender
+{
+    Male = 1,
+    Female = 2
+}

@@ -1,0 +1,6 @@
+namespace Melteria.UserManagement;
+
+public interface IHashFunction
+{
+    string ComputeHash(string value);
+}

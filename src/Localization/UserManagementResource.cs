@@ -1,0 +1,3 @@
+namespace Melteria.UserManagement.Localization;
+
+public class UserManagementResource;

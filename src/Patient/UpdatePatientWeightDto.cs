@@ -1,0 +1,6 @@
+namespace Melteria.UserManagement.Patient;
+
+public class UpdatePatientWeightDto
+{
+    public double? Weight { get; set; }
+}

@@ -1,0 +1,5 @@
+using Volo.Abp.Modularity;
+
+namespace Melteria.Shared;
+
+public class sharedApplicationModule : AbpModule;
