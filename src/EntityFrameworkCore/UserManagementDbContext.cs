@@ -45,16 +45,10 @@ public class UserManagementDbContext(DbContextOptions<UserManagementDbContext> o
             physician.HasMany(x => x.ModalityGroups).WithOne().HasForeignKey(x => x.PerformingPhysicianId);
             physician.HasMany(x => x.Services).WithOne().HasForeignKey(x => x.PerformingPhysicianId);
         });
-        builder.Entity<PerformingPhysicianModalityGroupCalculationEntity>().OwnsMany(x => x.ModalityGroups, group =>
-        {
-            group.WithOwner().HasForeignKey(x => x.PerformingPhysicianModalityGroupCalculationId);
-            group.HasKey(x => new { x.PerformingPhysicianModalityGroupCalculationId, x.ModalityGroupId });
-        });
-        builder.Entity<PerformingPhysicianServiceCalculationEntity>().OwnsMany(x => x.Services, service =>
-        {
-            service.WithOwner().HasForeignKey(x => x.PerformingPhysicianServiceCalculationId);
-            service.HasKey(x => new { x.PerformingPhysicianServiceCalculationId, x.ServiceId });
-        });
+        builder.Entity<PerformingPhysicianModalityGroupCalculationEntity>()
+            .OwnsMany(x => x.ModalityGroups, group => group.WithOwner().HasForeignKey(x => x.PerformingPhysicianModalityGroupCalculationId));
+        builder.Entity<PerformingPhysicianServiceCalculationEntity>()
+            .OwnsMany(x => x.Services, service => service.WithOwner().HasForeignKey(x => x.PerformingPhysicianServiceCalculationId));
 
         builder.HasSequence<long>("ReferringPhysicianCodes");
         builder.Entity<ReferringPhysicianEntity>(physician =>

@@ -195,6 +195,8 @@ public class PerformingPhysicianAppService(
     public override async Task<PerformingPhysicianDto> UpdateAsync(Guid id, CreateUpdatePerformingPhysicianDto input)
     {
         var performingPhysician = await Repository.GetAsync(id);
+        // The login user is found by the user name it has now: the update may change it.
+        var storedUserName = performingPhysician.UserName;
 
         // If UserName not provided, default to Code
         if (string.IsNullOrWhiteSpace(input.UserName))
@@ -356,7 +358,7 @@ public class PerformingPhysicianAppService(
             performingPhysicianEntity.ClearServices();
         }
 
-        await EmitEntityChangedEventAsync(performingPhysicianEntity);
+        await EmitEntityChangedEventAsync(performingPhysicianEntity, storedUserName);
         return users;
     }
 
@@ -443,10 +445,10 @@ public class PerformingPhysicianAppService(
         return user;
     }
 
-    private async Task EmitEntityChangedEventAsync(PerformingPhysicianEntity performingPhysicianEntity)
+    private async Task EmitEntityChangedEventAsync(PerformingPhysicianEntity performingPhysicianEntity, string storedUserName)
     {
         var userAppService = LazyServiceProvider.LazyGetRequiredService<IIdentityUserAppService>();
-        var user = await userAppService.FindByUsernameAsync(performingPhysicianEntity.UserName);
+        var user = await userAppService.FindByUsernameAsync(storedUserName);
 
         await userAppService.UpdateAsync(user.Id, new IdentityUserUpdateDto
         {
