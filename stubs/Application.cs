@@ -59,7 +59,7 @@ namespace Volo.Abp.Application.Services
         Task DeleteAsync(TKey id);
     }
 
-    public abstract class ApplicationService : IApplicationService
+    public abstract class ApplicationService : IApplicationService, ITransientDependency
     {
         /// <summary>Set by the factory that AbpDddApplicationModule registers for each service.</summary>
         public IAbpLazyServiceProvider LazyServiceProvider { get; set; } = default!;

@@ -1,6 +1,5 @@
 using System.Net;
 using Melteria.UserManagement.Patient;
-using Microsoft.AspNetCore.Identity;
 using NPOI.XSSF.UserModel;
 using Volo.Abp.Application.Dtos;
 using Volo.Abp.Domain.Repositories;

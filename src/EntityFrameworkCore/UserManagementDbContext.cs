@@ -10,7 +10,7 @@ namespace Melteria.UserManagement.EntityFrameworkCore;
 
 /// <summary>
 /// The module's tables on PostgreSQL. Value objects are owned; child collections load with their
-/// aggregate. Physician codes come from a sequence when a row is inserted.
+/// aggregate. Physician codes come from a sequence when a row is inserted: PP1, PP2, … and RP1, RP2, …
 /// </summary>
 public class UserManagementDbContext(DbContextOptions<UserManagementDbContext> options) : DbContext(options)
 {
@@ -39,7 +39,7 @@ public class UserManagementDbContext(DbContextOptions<UserManagementDbContext> o
         builder.Entity<PerformingPhysicianEntity>(physician =>
         {
             physician.ToTable("PerformingPhysicians");
-            physician.Property(x => x.Code).HasDefaultValueSql("nextval('\"PerformingPhysicianCodes\"')::text");
+            physician.Property(x => x.Code).HasDefaultValueSql("'PP' || nextval('\"PerformingPhysicianCodes\"')");
             physician.HasMany(x => x.PerformingPhysicianContactInfo).WithOne().HasForeignKey(x => x.PerformingPhysicianId);
             physician.HasMany(x => x.PerformingPhysicianSearchCluster).WithOne().HasForeignKey(x => x.PerformingPhysicianId);
             physician.HasMany(x => x.ModalityGroups).WithOne().HasForeignKey(x => x.PerformingPhysicianId);
@@ -54,7 +54,7 @@ public class UserManagementDbContext(DbContextOptions<UserManagementDbContext> o
         builder.Entity<ReferringPhysicianEntity>(physician =>
         {
             physician.ToTable("ReferringPhysicians");
-            physician.Property(x => x.Code).HasDefaultValueSql("nextval('\"ReferringPhysicianCodes\"')::text");
+            physician.Property(x => x.Code).HasDefaultValueSql("'RP' || nextval('\"ReferringPhysicianCodes\"')");
             physician.OwnsOne(x => x.Address);
             physician.Navigation(x => x.Address).IsRequired();
             physician.OwnsOne(x => x.CoveragePlan);
