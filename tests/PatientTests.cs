@@ -3,7 +3,9 @@ using Melteria.UserManagement.Patient;
 using NPOI.XSSF.UserModel;
 using Volo.Abp.Application.Dtos;
 using Volo.Abp.Domain.Repositories;
+using Microsoft.AspNetCore.Identity;
 using Volo.Abp.Identity;
+using IdentityUser = Volo.Abp.Identity.IdentityUser;
 
 namespace Melteria.UserManagement.Tests;
 
@@ -53,6 +55,7 @@ public class PatientTests(HostFactory factory) : ApiTest(factory)
         var second = await CreateAsync(NewPatient(code));
         Assert.Matches($"^{code}_\\d{{2,3}}$", second.Code);
         Assert.Equal(second.Code, second.LinkedUser.UserName);
+        Assert.Equal(second.Id, Assert.Single(await AutoCompleteAsync(second.Code)).Id);
 
         var noPassword = NewPatient(Unique("P"));
         noPassword.Password = null;
@@ -88,22 +91,33 @@ public class PatientTests(HostFactory factory) : ApiTest(factory)
     public async Task Update_keeps_blank_code_and_password_rebuilds_search_entries_and_updates_login_user()
     {
         var input = NewPatient(Unique("P"), Unique("Old"));
+        input.IdentityTypeValue = Unique("ID");
         var created = await CreateAsync(input);
         var update = NewPatient(null, Unique("New"));
         update.Password = " ";
+        update.IdentityTypeValue = input.IdentityTypeValue;
         update.PatientContactInfoDto[1].Value = update.FirstName + "@example.com";
 
         var updated = await SendAsync<PatientDto>(HttpMethod.Put, $"{Api}/{created.Id}", update);
 
         Assert.Equal(input.Code, updated.Code);
-        Assert.Equal("Secret123!", (await Service<IRepository<PatientEntity, Guid>>().GetAsync(created.Id)).Password);
+        Assert.Null((await Service<IRepository<PatientEntity, Guid>>().GetAsync(created.Id)).Password);
+        var identityUser = await Service<IRepository<IdentityUser, Guid>>().GetAsync(created.LinkedUser.Id);
+        Assert.Equal(PasswordVerificationResult.Success, new PasswordHasher<IdentityUser>().VerifyHashedPassword(identityUser, identityUser.PasswordHash, "Secret123!"));
+        Assert.Equal(created.Id, Assert.Single(await AutoCompleteAsync(input.IdentityTypeValue)).Id);
         Assert.Empty(await AutoCompleteAsync(input.FirstName));
         Assert.Empty(await AutoCompleteAsync(input.PatientContactInfoDto[0].Value));
         Assert.Equal(created.Id, Assert.Single(await AutoCompleteAsync(update.PatientContactInfoDto[0].Value)).Id);
-        var user = (await SendAsync<PatientDto>(HttpMethod.Get, $"{Api}/{created.Id}")).LinkedUser;
+        var patient = await SendAsync<PatientDto>(HttpMethod.Get, $"{Api}/{created.Id}");
+        Assert.Equal(2, patient.PatientContactInfoDto.Count);
+        var user = patient.LinkedUser;
         Assert.Equal($"{update.FirstName}  Lee", user.Name);
         Assert.Equal(update.PatientContactInfoDto[0].Value, user.PhoneNumber);
         Assert.Equal(update.FirstName + "@example.com", user.Email);
+
+        update.Code = Unique("P");
+        await SendAsync<PatientDto>(HttpMethod.Put, $"{Api}/{created.Id}", update);
+        Assert.Equal(update.Code, (await SendAsync<PatientDto>(HttpMethod.Get, $"{Api}/{created.Id}")).LinkedUser.UserName);
     }
 
     [Fact]
@@ -144,7 +158,7 @@ public class PatientTests(HostFactory factory) : ApiTest(factory)
     [Fact]
     public async Task Export_answers_an_xlsx_of_the_filtered_patients()
     {
-        var created = await CreateAsync(NewPatient(Unique("P")));
+        var created = await CreateAsync(NewPatient(Unique("P"), Unique("Ann")));
 
         var response = await SendAsync(HttpMethod.Post, $"{Api}/export", new GetPatientListDto { Code = created.Code });
 
@@ -153,7 +167,14 @@ public class PatientTests(HostFactory factory) : ApiTest(factory)
         var sheet = workbook.GetSheet("Patients");
         Assert.Equal("Code", sheet.GetRow(0).GetCell(0).StringCellValue);
         Assert.Equal(1, sheet.LastRowNum);
-        Assert.Equal([created.Code, created.PlatformUniqueId, "Ann", "Lee", "Female", "1990-05-01"], sheet.GetRow(1).Cells.Take(6).Select(c => c.StringCellValue));
+        Assert.Equal([created.Code, created.PlatformUniqueId, created.FirstName, "Lee", "Female", "1990-05-01"], sheet.GetRow(1).Cells.Take(6).Select(c => c.StringCellValue));
+        await CreateAsync(NewPatient(Unique("P")));
+        response = await SendAsync(HttpMethod.Post, $"{Api}/export", new GetPatientListDto { Name = created.FirstName });
+        using var filtered = new XSSFWorkbook(await response.Content.ReadAsStreamAsync());
+        Assert.Equal((1, created.Code), (filtered.GetSheet("Patients").LastRowNum, filtered.GetSheet("Patients").GetRow(1).GetCell(0).StringCellValue));
+        response = await SendAsync(HttpMethod.Post, $"{Api}/export", new GetPatientListDto { Code = Unique("None") });
+        using var empty = new XSSFWorkbook(await response.Content.ReadAsStreamAsync());
+        Assert.Equal(0, empty.GetSheet("Patients").LastRowNum);
     }
 
     [Fact]

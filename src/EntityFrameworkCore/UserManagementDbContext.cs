@@ -25,6 +25,8 @@ public class UserManagementDbContext(DbContextOptions<UserManagementDbContext> o
         builder.Entity<PatientEntity>(patient =>
         {
             patient.ToTable("Patients");
+            // The password goes only to the login user, which keeps its hash.
+            patient.Ignore(x => x.Password);
             patient.OwnsOne(x => x.Nationality);
             patient.OwnsOne(x => x.Address);
             patient.OwnsOne(x => x.IdentityType);

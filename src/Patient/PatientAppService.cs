@@ -54,7 +54,7 @@ public class PatientAppService : CrudAppService<PatientEntity,  //The Patient en
               .WhereIf(!string.IsNullOrWhiteSpace(input.Name), x => (x.FirstName.ToLower().Contains(input.Name.ToLower()) || x.LastName.ToLower().Contains(input.Name.ToLower())))
               .WhereIf(input.IsVip, x => x.IsVip == input.IsVip)
               .WhereIf(!string.IsNullOrWhiteSpace(input.PhoneNumber), x => x.PatientContactInfo.Any(c => c.Value == input.PhoneNumber))
-              .WhereIf(input.Age > 0, x => (DateTime.Now.Year - x.DateOfBirth.Year) == input.Age)
+              .WhereIf(input.Age > 0, x => x.DateOfBirth <= DateTime.Today.AddYears(-input.Age) && x.DateOfBirth > DateTime.Today.AddYears(-input.Age - 1))
               .WhereIf(input.Gender > 0, x => (int)x.Gender == (int)input.Gender)
               .WhereIf(!string.IsNullOrWhiteSpace(input.PlatformUniqueId), new PatientMatchingHashSpecification(input.PlatformUniqueId, HashFunction).ToExpression())
               .WhereIf(!string.IsNullOrWhiteSpace(input.Code), x => x.Code == input.Code);
@@ -120,13 +120,17 @@ public class PatientAppService : CrudAppService<PatientEntity,  //The Patient en
             await Repository.UpdateAsync(patient);
             await unitOfWork.SaveChangesAsync();
 
-            if (!patient.Code.IsNullOrWhiteSpace() && patient.PlatformUniqueId.IsNullOrWhiteSpace())
+            if (!patient.Code.IsNullOrWhiteSpace())
             {
-                // Add patient.Code as search entry
-                var identifierGeneratior = new PacsIdentifierGenerator(patient.Code);
-                var patformUniqueId = identifierGeneratior.HashPatient();
-                patient.PlatformUniqueId = patformUniqueId;
+                // An id not given is made again from the final code, suffix included
+                if (input.PlatformUniqueId.IsNullOrWhiteSpace())
+                {
+                    var identifierGeneratior = new PacsIdentifierGenerator(patient.Code);
+                    var patformUniqueId = identifierGeneratior.HashPatient();
+                    patient.PlatformUniqueId = patformUniqueId;
+                }
 
+                // Add patient.Code as search entry
                 patient.AddSearchClusterEntry(GuidGenerator.Create(), patient.Code);
             }
 
@@ -159,11 +163,13 @@ public class PatientAppService : CrudAppService<PatientEntity,  //The Patient en
     public override async Task<PatientDto> UpdateAsync(Guid id, CreateUpdatePatientDto input)
     {
         var patient = await Repository.GetAsync(id);
+        // The login user is found by the code it has now: the update may change it.
+        var storedCode = patient.Code;
 
         // Dont clear patient.Code if null
         if (input.Code.IsNullOrWhiteSpace()) input.Code = patient.Code;
 
-        // Keep the stored password if none is supplied
+        // The patient stores no password: a blank one leaves the login user's password as it is
         if (input.Password.IsNullOrWhiteSpace()) input.Password = patient.Password;
 
         // Update patient entity first
@@ -175,6 +181,11 @@ public class PatientAppService : CrudAppService<PatientEntity,  //The Patient en
         // Rebuild complete search cluster with updated values
         patient.AddSearchClusterEntry(GuidGenerator.Create(), $"{input.FirstName} {input.LastName}");
         patient.AddSearchClusterEntry(GuidGenerator.Create(), input.SecondaryLanguageName);
+
+        if (!string.IsNullOrWhiteSpace(input.IdentityTypeValue))
+        {
+            patient.AddSearchClusterEntry(GuidGenerator.Create(), $"{input.IdentityTypeValue}");
+        }
 
         if (!string.IsNullOrWhiteSpace(input.PatientContactInfoDto.FirstOrDefault(x => x.ContactInfoId == ContactInfo.MobilePhone)?.Value))
         {
@@ -197,7 +208,7 @@ public class PatientAppService : CrudAppService<PatientEntity,  //The Patient en
         }
 
         // Sync the linked identity user
-        await EmitEntityChangedEventAsync(patient);
+        await EmitEntityChangedEventAsync(patient, storedCode);
 
         return result;
     }
@@ -301,11 +312,11 @@ public class PatientAppService : CrudAppService<PatientEntity,  //The Patient en
         return user;
     }
 
-    private async Task EmitEntityChangedEventAsync(PatientEntity patientEntity)
+    private async Task EmitEntityChangedEventAsync(PatientEntity patientEntity, string storedCode)
     {
         var userAppService = LazyServiceProvider.LazyGetRequiredService<IIdentityUserAppService>();
 
-        var user = await userAppService.FindByUsernameAsync(patientEntity.Code);
+        var user = await userAppService.FindByUsernameAsync(storedCode);
 
         await userAppService.UpdateAsync(user.Id, new IdentityUserUpdateDto()
         {
@@ -363,6 +374,10 @@ public class PatientAppService : CrudAppService<PatientEntity,  //The Patient en
     {
         return new PatientStreamingFilters
         {
+            Name = input.Name,
+            PhoneNumber = input.PhoneNumber,
+            Age = input.Age,
+            PlatformUniqueId = input.PlatformUniqueId,
             Code = input.Code,
             Gender = input.Gender > 0 ? (Gender?)input.Gender : null,
             IsVip = input.IsVip ? true : null,

@@ -9,7 +9,7 @@ namespace Melteria.UserManagement.Patient;
 /// Reads the export rows from the database in Id order, one batch at a time, each batch starting
 /// after the last id of the one before.
 /// </summary>
-public class PatientStreamingService(IRepository<PatientEntity, Guid> repository) : IPatientStreamingService, ITransientDependency
+public class PatientStreamingService(IRepository<PatientEntity, Guid> repository, IHashFunction hashFunction) : IPatientStreamingService, ITransientDependency
 {
     private const int BatchSize = 1_000;
 
@@ -49,8 +49,12 @@ public class PatientStreamingService(IRepository<PatientEntity, Guid> repository
         }
     }
 
-    private static IQueryable<PatientEntity> Filter(IQueryable<PatientEntity> query, PatientStreamingFilters filters)
+    private IQueryable<PatientEntity> Filter(IQueryable<PatientEntity> query, PatientStreamingFilters filters)
         => query.AsNoTracking()
+            .WhereIf(!string.IsNullOrWhiteSpace(filters.Name), x => x.FirstName.ToLower().Contains(filters.Name.ToLower()) || x.LastName.ToLower().Contains(filters.Name.ToLower()))
+            .WhereIf(!string.IsNullOrWhiteSpace(filters.PhoneNumber), x => x.PatientContactInfo.Any(c => c.Value == filters.PhoneNumber))
+            .WhereIf(filters.Age > 0, x => x.DateOfBirth <= DateTime.Today.AddYears(-filters.Age) && x.DateOfBirth > DateTime.Today.AddYears(-filters.Age - 1))
+            .WhereIf(!string.IsNullOrWhiteSpace(filters.PlatformUniqueId), new PatientMatchingHashSpecification(filters.PlatformUniqueId, hashFunction).ToExpression())
             .WhereIf(!string.IsNullOrWhiteSpace(filters.Code), x => x.Code == filters.Code)
             .WhereIf(filters.Gender != null, x => x.Gender == filters.Gender)
             .WhereIf(filters.IsVip != null, x => x.IsVip == filters.IsVip);

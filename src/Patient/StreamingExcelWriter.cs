@@ -155,6 +155,9 @@ public class StreamingExcelWriter : ITransientDependency
             recordBatch.Clear();
         }
 
+        // An export with no rows still gets its sheet with the header row
+        currentSheet ??= CreateNewSheet(workbook, sheetIndex);
+
         // Write to file instead of stream
         using (var fileStream = new FileStream(filePath, FileMode.Create, FileAccess.Write))
         {
