@@ -89,6 +89,7 @@ public class PerformingPhysicianTests(HostFactory factory) : ApiTest(factory)
         Assert.Equal((created.Code, $"{created.Code}@local.local"), (physician.UserName, physician.Email));
         Assert.Null(physician.PerformingPhysicianModalityGroups);
         Assert.Equal(70m, Assert.Single(physician.PerformingPhysicianServices).CalculatedValue);
+        Assert.Equal(update.PerformingPhysicianContactInfoDto[0].Value, Assert.Single(physician.PerformingPhysicianContactInfo).Value);
         var user = await Service<IIdentityUserAppService>().FindByUsernameAsync(created.Code);
         Assert.Equal((created.LinkedUserId, update.PerformingPhysicianName), (user.Id, user.Name));
         Assert.Null(await Service<IIdentityUserAppService>().FindByUsernameAsync(input.UserName));

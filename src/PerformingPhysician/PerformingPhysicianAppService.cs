@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using Volo.Abp.Application.Dtos;
 using Volo.Abp.Application.Services;
+using Volo.Abp.Domain.Entities;
 using Volo.Abp.Domain.Repositories;
 using Volo.Abp.Identity;
 using Melteria.Masterdata.PagedResultToSelectTwo;
@@ -359,7 +360,7 @@ public class PerformingPhysicianAppService(
         }
 
         await EmitEntityChangedEventAsync(performingPhysicianEntity, storedUserName);
-        return users;
+        return ObjectMapper.Map<PerformingPhysicianEntity, PerformingPhysicianDto>(performingPhysicianEntity);
     }
 
     public override async Task<PerformingPhysicianDto> GetAsync(Guid id)
@@ -367,7 +368,7 @@ public class PerformingPhysicianAppService(
         var repo = await Repository.WithDetailsAsync(
             x => x.PerformingPhysicianContactInfo,
             x => x.PerformingPhysicianSearchCluster);
-        var entity = repo.Where(x => x.Id == id).FirstOrDefault();
+        var entity = repo.Where(x => x.Id == id).FirstOrDefault() ?? throw new EntityNotFoundException(typeof(PerformingPhysicianEntity), id);
         return MapToGetOutputDto(entity);
     }
 
