@@ -57,12 +57,18 @@ public abstract class UserManagementAppService<T, TDto> : ApplicationService
         Volo.Abp.Application.Dtos.LimitedResultRequestDto.MaxMaxResultCount = int.MaxValue;
         input.MaxResultCount = int.MaxValue;
 
-        var result = await GetListAsync(input);
+        ResultDto<PagedResultDto<TDto>> result;
+        try
+        {
+            result = await GetListAsync(input);
+        }
+        finally
+        {
+            // Puts the shared cap back to 1000 once the list is loaded, or has failed, so later
+            // paged requests are limited again.
+            Volo.Abp.Application.Dtos.LimitedResultRequestDto.MaxMaxResultCount = 1000;
+        }
         var items = result.Value.Items;
-
-        // Puts the shared cap back to 1000 once the list is loaded, so later paged requests are
-        // limited again.
-        Volo.Abp.Application.Dtos.LimitedResultRequestDto.MaxMaxResultCount = 1000;
 
         // Generate unique temporary file path
         string tempFilePath = Path.GetTempPath() + Guid.NewGuid().ToString() + ".xlsx";
@@ -75,7 +81,7 @@ public abstract class UserManagementAppService<T, TDto> : ApplicationService
             ExcludedColumns);
 
         // Open stream for download
-        var fileStream = new FileStream(tempFilePath, FileMode.Open);
+        var fileStream = new FileStream(tempFilePath, FileMode.Open, FileAccess.Read, FileShare.Read, 4096, FileOptions.DeleteOnClose);
 
         // Create remote stream to return
         var content = new RemoteStreamContent(
@@ -87,7 +93,7 @@ public abstract class UserManagementAppService<T, TDto> : ApplicationService
         );
 
         // The returned content holds the temp file stream open. The caller disposes it when the
-        // download ends.
+        // download ends, and the temp file is deleted then.
         return content;
     }
 }
