@@ -211,7 +211,7 @@ public class PerformingPhysicianAppService(
             input.Email = $"{performingPhysician.Code}@local.local";
         }
 
-        var users = await base.UpdateAsync(id, input);
+        await base.UpdateAsync(id, input);
 
         var entity = await this.Repository.GetAsync(id);
 
