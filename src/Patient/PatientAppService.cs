@@ -55,7 +55,7 @@ public class PatientAppService : CrudAppService<PatientEntity,  //The Patient en
               .WhereIf(input.IsVip, x => x.IsVip == input.IsVip)
               .WhereIf(!string.IsNullOrWhiteSpace(input.PhoneNumber), x => x.PatientContactInfo.Any(c => c.Value == input.PhoneNumber))
               .WhereIf(input.Age > 0, x => x.DateOfBirth <= DateTime.Today.AddYears(-input.Age) && x.DateOfBirth > DateTime.Today.AddYears(-input.Age - 1))
-              .WhereIf(input.Gender > 0, x => (int)x.Gender == (int)input.Gender)
+              .WhereIf(input.Gender > 0, x => x.Gender == input.Gender)
               .WhereIf(!string.IsNullOrWhiteSpace(input.PlatformUniqueId), new PatientMatchingHashSpecification(input.PlatformUniqueId, HashFunction).ToExpression())
               .WhereIf(!string.IsNullOrWhiteSpace(input.Code), x => x.Code == input.Code);
 
@@ -76,13 +76,13 @@ public class PatientAppService : CrudAppService<PatientEntity,  //The Patient en
             var patient = ObjectMapper.Map<CreateUpdatePatientDto, PatientEntity>(input);
             TryToSetTenantId(patient);
 
-            SetPatformUniqueId(patient);
+            SetPlatformUniqueId(patient);
 
             patient = await Repository.InsertAsync(patient, autoSave: true);
 
             // Dont let mobile create user if same username exist. 
-            var invalidPost = await LocalUserRepository.AnyAsync(x => x.UserName == patient.Code);
-            if (invalidPost)
+            var userNameTaken = await LocalUserRepository.AnyAsync(x => x.UserName == patient.Code);
+            if (userNameTaken)
                 patient.Code = $"{patient.Code}_{new Random().Next(99, 999)}";
 
             // Create entry for patient name in PatientSearchCluster
@@ -91,7 +91,7 @@ public class PatientAppService : CrudAppService<PatientEntity,  //The Patient en
 
             if (!string.IsNullOrWhiteSpace(input.IdentityTypeValue))
             {
-                patient.AddSearchClusterEntry(GuidGenerator.Create(), $"{input.IdentityTypeValue}");
+                patient.AddSearchClusterEntry(GuidGenerator.Create(), input.IdentityTypeValue);
             }
 
             if (!string.IsNullOrWhiteSpace(input.PatientContactInfoDto.FirstOrDefault(x => x.ContactInfoId == ContactInfo.MobilePhone)?.Value))
@@ -125,9 +125,7 @@ public class PatientAppService : CrudAppService<PatientEntity,  //The Patient en
                 // An id not given is made again from the final code, suffix included
                 if (input.PlatformUniqueId.IsNullOrWhiteSpace())
                 {
-                    var identifierGeneratior = new PacsIdentifierGenerator(patient.Code);
-                    var patformUniqueId = identifierGeneratior.HashPatient();
-                    patient.PlatformUniqueId = patformUniqueId;
+                    patient.PlatformUniqueId = new PacsIdentifierGenerator(patient.Code).HashPatient();
                 }
 
                 // Add patient.Code as search entry
@@ -147,13 +145,11 @@ public class PatientAppService : CrudAppService<PatientEntity,  //The Patient en
         }
     }
 
-    private static void SetPatformUniqueId(PatientEntity patient)
+    private static void SetPlatformUniqueId(PatientEntity patient)
     {
         if (patient.PlatformUniqueId.IsNullOrWhiteSpace() && !patient.Code.IsNullOrWhiteSpace())
         {
-            var identifierGeneratior = new PacsIdentifierGenerator(patient.Code);
-            var patformUniqueId = identifierGeneratior.HashPatient();
-            patient.PlatformUniqueId = patformUniqueId;
+            patient.PlatformUniqueId = new PacsIdentifierGenerator(patient.Code).HashPatient();
         }
 
         if (patient.PlatformUniqueId.IsNullOrWhiteSpace())
@@ -184,7 +180,7 @@ public class PatientAppService : CrudAppService<PatientEntity,  //The Patient en
 
         if (!string.IsNullOrWhiteSpace(input.IdentityTypeValue))
         {
-            patient.AddSearchClusterEntry(GuidGenerator.Create(), $"{input.IdentityTypeValue}");
+            patient.AddSearchClusterEntry(GuidGenerator.Create(), input.IdentityTypeValue);
         }
 
         if (!string.IsNullOrWhiteSpace(input.PatientContactInfoDto.FirstOrDefault(x => x.ContactInfoId == ContactInfo.MobilePhone)?.Value))
@@ -379,7 +375,7 @@ public class PatientAppService : CrudAppService<PatientEntity,  //The Patient en
             Age = input.Age,
             PlatformUniqueId = input.PlatformUniqueId,
             Code = input.Code,
-            Gender = input.Gender > 0 ? (Gender?)input.Gender : null,
+            Gender = input.Gender > 0 ? input.Gender : null,
             IsVip = input.IsVip ? true : null,
             LastProcessedId = input.LastProcessedId
         };
