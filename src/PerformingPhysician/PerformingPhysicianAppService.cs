@@ -46,16 +46,15 @@ public class PerformingPhysicianAppService(
         var entity = ObjectMapper.Map<CreateUpdatePerformingPhysicianDto, PerformingPhysicianEntity>(input);
         TryToSetTenantId(entity);
 
-        var performingPhysician = await Repository.InsertAsync(entity, true);
+        var performingPhysicianEntity = await Repository.InsertAsync(entity, true);
 
-        if (await LocalUserRepository.AnyAsync(x => x.UserName == performingPhysician.Code))
+        if (await LocalUserRepository.AnyAsync(x => x.UserName == performingPhysicianEntity.Code))
         {
             var random = new Random();
-            performingPhysician.Code = $"{performingPhysician.Code}_{random.Next(99, 999)}";
-            performingPhysician.UserName = performingPhysician.Code;
-            await Repository.UpdateAsync(performingPhysician, false);
+            performingPhysicianEntity.Code = $"{performingPhysicianEntity.Code}_{random.Next(99, 999)}";
+            performingPhysicianEntity.UserName = performingPhysicianEntity.Code;
+            await Repository.UpdateAsync(performingPhysicianEntity, false);
         }
-        var performingPhysicianEntity = performingPhysician;
 
         performingPhysicianEntity.AddSearchClusterEntry(GuidGenerator.Create(), input.PerformingPhysicianName);
 
@@ -213,9 +212,7 @@ public class PerformingPhysicianAppService(
 
         await base.UpdateAsync(id, input);
 
-        var entity = await this.Repository.GetAsync(id);
-
-        var performingPhysicianEntity = entity;
+        var performingPhysicianEntity = await Repository.GetAsync(id);
 
         performingPhysicianEntity.CleanSearchCluster();
 
@@ -376,13 +373,11 @@ public class PerformingPhysicianAppService(
     {
         var repo = await Repository.WithDetailsAsync(x => x.PerformingPhysicianSearchCluster);
 
-        var repoq = repo.Where(x => x.PerformingPhysicianSearchCluster.Any(m => m.Value.ToLower().Contains(input.ToLower())));
-        var repol = repoq.Select(x => new AutoCompleteResultDto()
+        return repo.Where(x => x.PerformingPhysicianSearchCluster.Any(m => m.Value.ToLower().Contains(input.ToLower()))).Select(x => new AutoCompleteResultDto()
         {
             DisplayValue = x.PerformingPhysicianName,
             Id = x.Id
         }).ToList();
-        return repol;
     }
 
     public async Task<List<SelectTwoDto<Guid>>> GetSelectTwoListAsync()
@@ -403,8 +398,7 @@ public class PerformingPhysicianAppService(
     {
         var repo = await Repository.WithDetailsAsync(x => x.PerformingPhysicianSearchCluster);
 
-        var claims = repo.Where(x => x.LinkedUserId != null);
-        var list = claims.Select(
+        var list = repo.Where(x => x.LinkedUserId != null).Select(
             c => new SelectTwoDto<Guid>(c.LinkedUserId.Value)
             {
                 Text = c.PerformingPhysicianName
