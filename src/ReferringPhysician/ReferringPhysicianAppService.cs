@@ -11,13 +11,7 @@ using System.Threading.Tasks;
 using Melteria;
 using Volo.Abp;
 using Volo.Abp.Application.Services;
-using System.Security.Cryptography.X509Certificates;
-using System.IO;
 using Volo.Abp.Uow;
-using System.Net.Http;
-using NPOI.SS.Formula.Functions;
-using System.Diagnostics.Contracts;
-using static System.Net.WebRequestMethods;
 using Volo.Abp.Identity;
 using Volo.Abp.EventBus.Distributed;
 using Melteria.UserManagement.EventBus.ETOs;
@@ -82,51 +76,49 @@ namespace Melteria.UserManagement.ReferringPhysician
 
             if(localUserExists)
             {
-                var rdm = new Random();
+                var random = new Random();
                 // The portal login name is the Code, so a Code already taken by a local user gets
                 // a suffix of 99 to 998. The suffix is not checked again, so a second clash is
                 // still possible.
-                referringPhysician.Code = $"{referringPhysician.Code}_{rdm.Next(99, 999)}";
+                referringPhysician.Code = $"{referringPhysician.Code}_{random.Next(99, 999)}";
                 await Repository.UpdateAsync(referringPhysician);
             }
 
-			var entity = referringPhysician;
-
 			// The search cluster holds both names plus any non-blank mobile, telephone, fax and
 			// email values. Autocomplete matches against these entries.
-			entity.AddSearchClusterEntry(GuidGenerator.Create(), input.ReferringPhysicianName);
-			entity.AddSearchClusterEntry(GuidGenerator.Create(), input.SecondaryLanguageName);
+			referringPhysician.AddSearchClusterEntry(GuidGenerator.Create(), input.ReferringPhysicianName);
+			referringPhysician.AddSearchClusterEntry(GuidGenerator.Create(), input.SecondaryLanguageName);
 
 			if (!string.IsNullOrWhiteSpace(input.ReferringPhysicianContactInfoDto.FirstOrDefault(x => x.ContactInfoId == ContactInfo.Mobile)?.Value))
 			{
-				entity.AddSearchClusterEntry(GuidGenerator.Create(), input.ReferringPhysicianContactInfoDto.FirstOrDefault(x => x.ContactInfoId == ContactInfo.Mobile)?.Value);
+				referringPhysician.AddSearchClusterEntry(GuidGenerator.Create(), input.ReferringPhysicianContactInfoDto.FirstOrDefault(x => x.ContactInfoId == ContactInfo.Mobile)?.Value);
 			}
 
 			if (!string.IsNullOrWhiteSpace(input.ReferringPhysicianContactInfoDto.FirstOrDefault(x => x.ContactInfoId == ContactInfo.Telephone)?.Value))
 			{
-				entity.AddSearchClusterEntry(GuidGenerator.Create(), input.ReferringPhysicianContactInfoDto.FirstOrDefault(x => x.ContactInfoId == ContactInfo.Telephone)?.Value);
+				referringPhysician.AddSearchClusterEntry(GuidGenerator.Create(), input.ReferringPhysicianContactInfoDto.FirstOrDefault(x => x.ContactInfoId == ContactInfo.Telephone)?.Value);
 			}
 
 			if (!string.IsNullOrWhiteSpace(input.ReferringPhysicianContactInfoDto.FirstOrDefault(x => x.ContactInfoId == ContactInfo.Fax)?.Value))
 			{
-				entity.AddSearchClusterEntry(GuidGenerator.Create(), input.ReferringPhysicianContactInfoDto.FirstOrDefault(x => x.ContactInfoId == ContactInfo.Fax)?.Value);
+				referringPhysician.AddSearchClusterEntry(GuidGenerator.Create(), input.ReferringPhysicianContactInfoDto.FirstOrDefault(x => x.ContactInfoId == ContactInfo.Fax)?.Value);
 			}
 
 			if (!string.IsNullOrWhiteSpace(input.ReferringPhysicianContactInfoDto.FirstOrDefault(x => x.ContactInfoId == ContactInfo.Email)?.Value))
 			{
-				entity.AddSearchClusterEntry(GuidGenerator.Create(), input.ReferringPhysicianContactInfoDto.FirstOrDefault(x => x.ContactInfoId == ContactInfo.Email)?.Value);
+				referringPhysician.AddSearchClusterEntry(GuidGenerator.Create(), input.ReferringPhysicianContactInfoDto.FirstOrDefault(x => x.ContactInfoId == ContactInfo.Email)?.Value);
 			}
             
 
 			// Creates the identity user with the Code as user name. This must run after any suffix
 			// change so that the login name matches the stored Code.
-			var user = await EmitEntityCreatedEventAsync(entity);
+			var user = await EmitEntityCreatedEventAsync(referringPhysician);
 
 			// Sets the link only after the identity user exists. The change is tracked, not saved
 			// with an explicit call.
-			entity.SetLinkedUser(user.Id);
+			referringPhysician.SetLinkedUser(user.Id);
 
-			return ObjectMapper.Map<ReferringPhysicianEntity,ReferringPhysicianDto>(entity);
+			return ObjectMapper.Map<ReferringPhysicianEntity,ReferringPhysicianDto>(referringPhysician);
 		}
 		public override async Task<ReferringPhysicianDto> UpdateAsync(Guid id, CreateUpdateReferringPhysicianDto input)
 		{
