@@ -40,7 +40,7 @@ public class CreateUpdatePerformingPhysicianDtoPerformingPhysicianEntityMapper
     {
         // With no held record a new active record gets a fresh id. With a held record the
         // constructor values are ignored.
-        var patient = PerformingPhysicianEntity ??
+        var performingPhysician = PerformingPhysicianEntity ??
             new PerformingPhysicianEntity(
                             GuidGenerator.Create(),
                             source.PerformingPhysicianName,
@@ -53,7 +53,7 @@ public class CreateUpdatePerformingPhysicianDtoPerformingPhysicianEntityMapper
                             true);
         // The link is kept only if the user id exists in user storage; otherwise it is cleared to
         // null. This blocks on the async lookup.
-        patient.LinkedUserId = AsyncHelper.RunSync(() => UserStorageRepository.FindAsync(x => x.Id == source.LinkedUserId)) is { } ? source.LinkedUserId : null;
+        performingPhysician.LinkedUserId = AsyncHelper.RunSync(() => UserStorageRepository.FindAsync(x => x.Id == source.LinkedUserId)) is { } ? source.LinkedUserId : null;
 
         ObjectMapper.Map<List<PerformingPhysicianContactInfoDto>, List<PerformingPhysicianContactInfoEntity>>(source.PerformingPhysicianContactInfoDto)
             .ForEach(x =>
@@ -61,11 +61,11 @@ public class CreateUpdatePerformingPhysicianDtoPerformingPhysicianEntityMapper
                 // Blank or whitespace-only contact values are skipped rather than stored.
                 if (!string.IsNullOrWhiteSpace(x.Value))
                 {
-                    patient.AddContactInfo(GuidGenerator.Create(), x.ContactInfoId, x.Value);
+                    performingPhysician.AddContactInfo(GuidGenerator.Create(), x.ContactInfoId, x.Value);
                 }
             });
 
-        return patient;
+        return performingPhysician;
     }
 
     public PerformingPhysicianEntity Map(CreateUpdatePerformingPhysicianDto source, PerformingPhysicianEntity destination)

@@ -59,7 +59,7 @@ public class PerformingPhysicianEntityPerformingPhysicianDto : IObjectMapper<Per
             destination.PerformingPhysicianModalityGroups = new List<PerformingPhysicianModalityGroupCalculationDto>();
             foreach (var item in source.ModalityGroups)
                 {
-                    var md = new PerformingPhysicianModalityGroupCalculationDto
+                    var modalityGroupCalculation = new PerformingPhysicianModalityGroupCalculationDto
                         {
                             PerformingPhysicianId = item.PerformingPhysicianId,
                             CalculatedValue = item.CalculatedValue,
@@ -71,7 +71,7 @@ public class PerformingPhysicianEntityPerformingPhysicianDto : IObjectMapper<Per
                                 Name = mg.ModalityGroupName
                             }).ToList()
                         };
-                    destination.PerformingPhysicianModalityGroups.Add(md);
+                    destination.PerformingPhysicianModalityGroups.Add(modalityGroupCalculation);
                 }   
         }
         
@@ -82,7 +82,7 @@ public class PerformingPhysicianEntityPerformingPhysicianDto : IObjectMapper<Per
            destination.PerformingPhysicianServices = new List<PerformingPhysicianServiceCalculationDto>();
            foreach (var item in source.Services)
            {
-               var md = new PerformingPhysicianServiceCalculationDto
+               var serviceCalculation = new PerformingPhysicianServiceCalculationDto
                {
                    PerformingPhysicianId = item.PerformingPhysicianId,
                    CalculatedValue = item.CalculatedValue,
@@ -94,7 +94,7 @@ public class PerformingPhysicianEntityPerformingPhysicianDto : IObjectMapper<Per
                        Name = s.ServiceName
                    }).ToList()
                };
-               destination.PerformingPhysicianServices.Add(md);
+               destination.PerformingPhysicianServices.Add(serviceCalculation);
            }   
        }
         return destination;

@@ -13,9 +13,9 @@ public class PerformingPhysicianSearchClusterMapper : IObjectMapper<PerformingPh
 {
     private IRepository<PerformingPhysicianEntity, Guid> PerformingPhysicianRepository { get; }
     public PerformingPhysicianSearchClusterMapper(
-        IRepository<PerformingPhysicianEntity, Guid> referringPhysicianRepository)
+        IRepository<PerformingPhysicianEntity, Guid> performingPhysicianRepository)
     {
-        PerformingPhysicianRepository = referringPhysicianRepository;
+        PerformingPhysicianRepository = performingPhysicianRepository;
     }
     public AutoCompleteResultDto Map(PerformingPhysicianSearchClusterEntity source)
     {

@@ -20,7 +20,7 @@ public class ReferringPhysicianEntityReferringPhysicianDto(
 
     public ReferringPhysicianDto Map(ReferringPhysicianEntity source)
     {
-        var refferingPhysician = new ReferringPhysicianDto
+        var referringPhysician = new ReferringPhysicianDto
         {
             Code = source.Code,
             CommissionTypeId = source.CommissionTypeId,
@@ -79,7 +79,7 @@ public class ReferringPhysicianEntityReferringPhysicianDto(
             }
         };
 
-        return refferingPhysician;
+        return referringPhysician;
     }
 
     public ReferringPhysicianDto Map(ReferringPhysicianEntity source, ReferringPhysicianDto destination)
