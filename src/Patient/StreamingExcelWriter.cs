@@ -168,9 +168,6 @@ public class StreamingExcelWriter : ITransientDependency
         // Aggressive GC after file write
         GC.Collect(GC.MaxGeneration, GCCollectionMode.Aggressive, true);
         GC.WaitForPendingFinalizers();
-
-        var finalMemoryMB = GetMemoryUsageMB();
-
     }
 
     private ISheet CreateNewSheet(SXSSFWorkbook workbook, int sheetIndex)
